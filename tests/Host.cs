@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Text;
 using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
 using Xunit;
 
@@ -35,7 +36,15 @@ public sealed class Host
         Engine.NewScene();
         PhotonNetwork.LeaveRoom();
         PhotonNetwork.OfflineMode = false;
-        Engine.Frame(1f / 60f);
+        Engine.Run(0.3f);
+    }
+
+    /// <summary>In a room of these players, the first its host, as the local one.</summary>
+    public static void Join(Player local, params Player[] players)
+    {
+        var room = new Room();
+        room.Players.AddRange(players);
+        PhotonNetwork.Join(room, local);
     }
 
     sealed class Tee : TextWriter
