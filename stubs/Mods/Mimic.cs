@@ -14,8 +14,8 @@ namespace Mimic
         public bool impuls;
         public AudioSource stimme;
         public PlayerAvatar vorbild;
-        /// <summary>Lines it said, and the disguise it wears.</summary>
-        public int said;
+        /// <summary>What it told everyone, and the disguise it wears.</summary>
+        public readonly System.Collections.Generic.List<string> gesendet = new System.Collections.Generic.List<string>();
         public MimicAussehen aussehen;
 
         private void Awake()
@@ -41,14 +41,17 @@ namespace Mimic
 
         // tells everyone: calls the named RPC with the values
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Netz(string rpc, object[] werte) =>
+        public void Netz(string rpc, object[] werte)
+        {
+            gesendet.Add(rpc);
             GetType().GetMethod(rpc, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, werte);
+        }
 
         // the body's view id first, then the count
         public void VorbildRPC(int viewId, int anzahl)
         {
             vorbild = GameDirector.instance.PlayerList.FirstOrDefault(p => p != null && p.photonView != null && p.photonView.ViewID == viewId);
-            if (vorbild != null) aussehen = MimicAussehen.Erstellen(vorbild);
+            if (vorbild != null && vorbild.playerAvatarVisuals != null) aussehen = MimicAussehen.Erstellen(vorbild);
         }
 
         // counts its listening time down, starting it when told to
@@ -63,7 +66,6 @@ namespace Mimic
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SprechenRPC(int index)
         {
-            said++;
             if (StimmRekorder.aufnahmen.Count == 0) return;
             stimme.clip = StimmRekorder.aufnahmen[((index % StimmRekorder.aufnahmen.Count) + StimmRekorder.aufnahmen.Count) % StimmRekorder.aufnahmen.Count];
             stimme.Play();
