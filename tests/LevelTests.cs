@@ -20,6 +20,7 @@ public class LevelTests(Host host)
             parts.Add(alone);
             new GameObject("Level Generator").AddComponent<LevelGenerator>().Level = new Level { name = level };
             Engine.Frame(0.02f);
+            Assert.All(parts.Take(3).Where(p => p.isPartOfStaticBatch), p => Assert.Same(room.gameObject, p.staticBatchRoot));
             return parts;
         }
         var mark = host.Mark;

@@ -17,14 +17,7 @@ public class MimicTests(Host host)
         var head = Child(dead.gameObject, "Head", new Vector3(0, 0, -30)).AddComponent<PlayerDeathHead>();
         (dead.playerDeathHead, head.triggered) = (head, true);
         var enemies = new GameObject("Enemy Director").AddComponent<EnemyDirector>();
-        EnemyParent Mimic(bool byGameTools = false)
-        {
-            var parent = new GameObject("Mimic").AddComponent<EnemyParent>();
-            Child(parent.gameObject, "Controller", Vector3.zero).AddComponent<MimicController>();
-            if (byGameTools) parent.gameObject.AddComponent<GameTools.SpawnedByGameToolsHelper>();
-            enemies.enemiesSpawned.Add(parent);
-            return parent;
-        }
+        EnemyParent Mimic(bool byGameTools = false) => MimicIn(enemies, byGameTools);
         var mark = host.Mark;
         var first = Mimic();
         first.Spawn();
@@ -60,6 +53,29 @@ public class MimicTests(Host host)
         listener.ZSpawn();
         Engine.Frame(0.02f);
         Assert.InRange(listener.zeit, 1.9f, 2f);
+    }
+
+    [Fact]
+    public void AHeadBehindAWallGoesUnseen()
+    {
+        var (_, _, dead) = Level();
+        var head = Child(dead.gameObject, "Head", Vector3.zero).AddComponent<PlayerDeathHead>();
+        (dead.playerDeathHead, head.triggered, head.transform.position) = (head, true, new Vector3(0, 1.5f, 5));
+        var wall = new GameObject("Wall").AddComponent<BoxCollider>().transform;
+        (wall.position, wall.localScale) = (new Vector3(0, 1.5f, 2.5f), new Vector3(4, 4, 0.2f));
+        var mimic = MimicIn(new GameObject("Enemy Director").AddComponent<EnemyDirector>(), false);
+        Engine.Run(2.5f);
+        mimic.Spawn();
+        Assert.True(mimic.Spawned);
+    }
+
+    static EnemyParent MimicIn(EnemyDirector enemies, bool byGameTools)
+    {
+        var parent = new GameObject("Mimic").AddComponent<EnemyParent>();
+        Child(parent.gameObject, "Controller", Vector3.zero).AddComponent<MimicController>();
+        if (byGameTools) parent.gameObject.AddComponent<GameTools.SpawnedByGameToolsHelper>();
+        enemies.enemiesSpawned.Add(parent);
+        return parent;
     }
 
     [Fact]

@@ -188,13 +188,11 @@ public class AudioLowPassLogic : MonoBehaviour
     public bool Fetch = true, volumeFetched, ForceStart, AlwaysActive;
     /// <summary>The speaker's reach, as last read.</summary>
     public float fetchedDistance;
-    public int setups;
 
     private void Start() => Setup();
 
     public void Setup()
     {
-        setups++;
         var source = GetComponent<AudioSource>();
         if (!Fetch || source == null) return;
         fetchedDistance = source.maxDistance;

@@ -25,7 +25,6 @@ namespace UnityEngine
         public bool isPlaying => playing && (loop || clip == null || (Time.time - startedAt) * pitch < clip.length);
 
         public void Play() { playing = true; startedAt = Time.time; }
-        public void Stop() => playing = false;
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[type] = curve;
         public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves.TryGetValue(type, out var c) ? c : null;
     }
@@ -49,12 +48,6 @@ namespace UnityEngine
         public bool SetData(float[] values, int offsetSamples)
         {
             System.Array.Copy(values, 0, data, offsetSamples * channels, System.Math.Min(values.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            System.Array.Copy(data, offsetSamples * channels, values, 0, System.Math.Min(values.Length, data.Length - offsetSamples * channels));
             return true;
         }
     }

@@ -257,7 +257,6 @@ namespace UnityEngine
         }
 
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
@@ -281,8 +280,6 @@ namespace UnityEngine
             up.children.Remove(this);
             up.children.Insert(Math.Min(index, up.children.Count), this);
         }
-
-        public int GetSiblingIndex() => up == null ? 0 : up.children.IndexOf(this);
 
         public Transform Find(string path)
         {

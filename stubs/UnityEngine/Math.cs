@@ -156,16 +156,6 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys.ToArray(); }
         public int length => keys.Length;
 
-        // straight lines between the keys
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (var i = 1; i < keys.Length; i++)
-                if (time <= keys[i].time)
-                    return keys[i - 1].value + (keys[i].value - keys[i - 1].value) * (time - keys[i - 1].time) / (keys[i].time - keys[i - 1].time);
-            return keys[keys.Length - 1].value;
-        }
     }
 
     public static class Mathf
