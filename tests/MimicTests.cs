@@ -64,6 +64,8 @@ public class MimicTests(Host host)
         var wall = new GameObject("Wall").AddComponent<BoxCollider>().transform;
         (wall.position, wall.localScale) = (new Vector3(0, 1.5f, 2.5f), new Vector3(4, 4, 0.2f));
         var mimic = MimicIn(new GameObject("Enemy Director").AddComponent<EnemyDirector>(), false);
+        mimic.Spawn();
+        Assert.False(mimic.Spawned);
         Engine.Run(2.5f);
         mimic.Spawn();
         Assert.True(mimic.Spawned);

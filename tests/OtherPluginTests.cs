@@ -79,6 +79,19 @@ public class OtherPluginTests(Host host)
     }
 
     [Fact]
+    public void ALaterStartLeavesFidelitysSettingsAsThePlayerHasThem()
+    {
+        Settings.MotionBlurOverride = false;
+        try
+        {
+            typeof(DrataZa.Plugin).Assembly.GetType("DrataZa.FidelityLook").GetMethod("Apply", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(null, new object[] { new HarmonyLib.Harmony("later start") });
+            Assert.False(Settings.MotionBlurOverride);
+        }
+        finally { Settings.MotionBlurOverride = true; }
+    }
+
+    [Fact]
     public void CctvMonitorIsDrawnOnlyWhileSeen()
     {
         host.Fresh();
