@@ -93,6 +93,8 @@ public class MenuTests(Host host)
         Assert.Equal("Button - Settings", bar.GetChild(2).name);
         Assert.Equal(-12f, bar.GetComponent<VerticalLayoutGroup>().spacing);
         Assert.Same(bar, LayoutRebuilder.marked);
+        Engine.Frame(0.02f);
+        Assert.Same(mods, bar.GetChild(0));
 
         host.Fresh();
         page = new GameObject("Lobby Page").AddComponent<MenuPageLobby>().transform;
