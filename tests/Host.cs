@@ -39,6 +39,15 @@ public sealed class Host
         Engine.Run(0.3f);
     }
 
+    /// <summary>A new object under the parent, at a place in it.</summary>
+    public static GameObject Child(GameObject parent, string name, Vector3 at = default)
+    {
+        var made = new GameObject(name);
+        made.transform.SetParent(parent.transform, false);
+        made.transform.localPosition = at;
+        return made;
+    }
+
     /// <summary>In a room of these players, the first its host, as the local one.</summary>
     public static void Join(Player local, params Player[] players)
     {

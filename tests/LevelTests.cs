@@ -14,7 +14,7 @@ public class LevelTests(Host host)
         {
             host.Fresh();
             var room = new GameObject("Room").AddComponent<Module>().transform;
-            var parts = new List<MeshRenderer> { Part(room), Part(room), Part(room), Part(room), Part(Under(room).AddComponent<PhysGrabObject>().transform), Part(room, readable: false) };
+            var parts = new List<MeshRenderer> { Part(room), Part(room), Part(room), Part(room), Part(Host.Child(room.gameObject, "Part").AddComponent<PhysGrabObject>().transform), Part(room, readable: false) };
             parts[3].gameObject.AddComponent<Rigidbody>();
             var alone = Part(new GameObject("Small Room").AddComponent<Module>().transform);
             parts.Add(alone);
@@ -73,21 +73,14 @@ public class LevelTests(Host host)
     {
         var room = new GameObject("Room Prefab");
         room.SetActive(false);
-        Under(room.transform).AddComponent<MeshRenderer>().sharedMaterials = materials;
+        Host.Child(room, "Part").AddComponent<MeshRenderer>().sharedMaterials = materials;
         REPOLib.Modules.Levels.RegisterLevel(new Level { name = name, ModulesNormal1 = new List<PrefabRef> { null, new PrefabRef { Prefab = room } } });
     }
 
     static MeshRenderer Part(Transform room, bool readable = true)
     {
-        var part = Under(room);
+        var part = Host.Child(room.gameObject, "Part");
         part.AddComponent<MeshFilter>().sharedMesh = new Mesh { isReadable = readable };
         return part.AddComponent<MeshRenderer>();
-    }
-
-    static GameObject Under(Transform parent)
-    {
-        var made = new GameObject("Part");
-        made.transform.SetParent(parent, false);
-        return made;
     }
 }

@@ -14,7 +14,7 @@ public class MimicTests(Host host)
     public void AMimicWaitsForAnUnseenDeadHeadThenCopiesThatPlayer()
     {
         var (director, living, dead) = Level();
-        var head = Child(dead.gameObject, "Head", new Vector3(0, 0, -30)).AddComponent<PlayerDeathHead>();
+        var head = Host.Child(dead.gameObject, "Head", new Vector3(0, 0, -30)).AddComponent<PlayerDeathHead>();
         (dead.playerDeathHead, head.triggered) = (head, true);
         var enemies = new GameObject("Enemy Director").AddComponent<EnemyDirector>();
         EnemyParent Mimic(bool byGameTools = false) => MimicIn(enemies, byGameTools);
@@ -59,7 +59,7 @@ public class MimicTests(Host host)
     public void AHeadBehindAWallGoesUnseen()
     {
         var (_, _, dead) = Level();
-        var head = Child(dead.gameObject, "Head", Vector3.zero).AddComponent<PlayerDeathHead>();
+        var head = Host.Child(dead.gameObject, "Head", Vector3.zero).AddComponent<PlayerDeathHead>();
         (dead.playerDeathHead, head.triggered, head.transform.position) = (head, true, new Vector3(0, 1.5f, 5));
         var wall = new GameObject("Wall").AddComponent<BoxCollider>().transform;
         (wall.position, wall.localScale) = (new Vector3(0, 1.5f, 2.5f), new Vector3(4, 4, 0.2f));
@@ -74,7 +74,7 @@ public class MimicTests(Host host)
     static EnemyParent MimicIn(EnemyDirector enemies, bool byGameTools)
     {
         var parent = new GameObject("Mimic").AddComponent<EnemyParent>();
-        Child(parent.gameObject, "Controller", Vector3.zero).AddComponent<MimicController>();
+        Host.Child(parent.gameObject, "Controller", Vector3.zero).AddComponent<MimicController>();
         if (byGameTools) parent.gameObject.AddComponent<GameTools.SpawnedByGameToolsHelper>();
         enemies.enemiesSpawned.Add(parent);
         return parent;
@@ -173,7 +173,7 @@ public class MimicTests(Host host)
 
     static PlayerAvatar Player(GameDirector director, string name, Vector3 at)
     {
-        var player = Child(new GameObject(name), "Avatar", at).AddComponent<PlayerAvatar>();
+        var player = Host.Child(new GameObject(name), "Avatar", at).AddComponent<PlayerAvatar>();
         (player.playerName, player.steamID) = (name, name);
         player.photonView = player.gameObject.AddComponent<PhotonView>();
         player.photonView.ViewID = director.PlayerList.Count + 1;
@@ -190,11 +190,11 @@ public class MimicTests(Host host)
         new GameObject("Network").AddComponent<NetworkManager>().playerAvatarPrefab = prefab;
         var visuals = Visuals(player.gameObject, 40f);
         player.playerAvatarVisuals = visuals;
-        var flashlight = Child(player.gameObject, "Flashlight", Vector3.zero).AddComponent<FlashlightController>();
+        var flashlight = Host.Child(player.gameObject, "Flashlight", Vector3.zero).AddComponent<FlashlightController>();
         flashlight.FollowTransformClient = visuals.transform.Find("ANIM BODY/ANIM ARM L/Hand L");
-        flashlight.mesh = Child(flashlight.gameObject, "Mesh", Vector3.zero).AddComponent<MeshRenderer>();
+        flashlight.mesh = Host.Child(flashlight.gameObject, "Mesh", Vector3.zero).AddComponent<MeshRenderer>();
         flashlight.mesh.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh();
-        flashlight.spotlight = Child(flashlight.gameObject, "Spot", Vector3.forward).AddComponent<Light>();
+        flashlight.spotlight = Host.Child(flashlight.gameObject, "Spot", Vector3.forward).AddComponent<Light>();
         flashlight.spotlight.range = 25f;
         player.flashlightController = flashlight;
         return player;
@@ -202,23 +202,15 @@ public class MimicTests(Host host)
 
     static PlayerAvatarVisuals Visuals(GameObject under, float legs)
     {
-        var visuals = Child(under, "Visuals", Vector3.zero).AddComponent<PlayerAvatarVisuals>();
-        var body = Child(visuals.gameObject, "ANIM BODY", Vector3.up);
-        var left = Child(body, "ANIM ARM L", new Vector3(-0.3f, 0, 0)).AddComponent<PlayerAvatarLeftArm>();
+        var visuals = Host.Child(under, "Visuals", Vector3.zero).AddComponent<PlayerAvatarVisuals>();
+        var body = Host.Child(visuals.gameObject, "ANIM BODY", Vector3.up);
+        var left = Host.Child(body, "ANIM ARM L", new Vector3(-0.3f, 0, 0)).AddComponent<PlayerAvatarLeftArm>();
         (left.leftArmTransform, left.basePose, left.flashlightPose) = (left.transform, Vector3.zero, new Vector3(0, 1, 0));
-        Child(Child(left.gameObject, "Hand L", new Vector3(0, -0.5f, 0)), "Hand Mesh", new Vector3(0, 0, 0.2f)).AddComponent<MeshRenderer>();
-        visuals.playerAvatarRightArm = Child(body, "ANIM ARM R", new Vector3(0.3f, 0, 0)).AddComponent<PlayerAvatarRightArm>();
+        Host.Child(Host.Child(left.gameObject, "Hand L", new Vector3(0, -0.5f, 0)), "Hand Mesh", new Vector3(0, 0, 0.2f)).AddComponent<MeshRenderer>();
+        visuals.playerAvatarRightArm = Host.Child(body, "ANIM ARM R", new Vector3(0.3f, 0, 0)).AddComponent<PlayerAvatarRightArm>();
         visuals.playerAvatarRightArm.rightArmTransform = visuals.playerAvatarRightArm.transform;
-        Child(visuals.playerAvatarRightArm.gameObject, "Hand Mesh", new Vector3(0, -0.5f, 0)).AddComponent<MeshRenderer>();
-        foreach (var side in new[] { "ANIM LEG L", "ANIM LEG R" }) Child(visuals.gameObject, side, Vector3.zero).transform.localRotation = Quaternion.Euler(legs, 0, 0);
+        Host.Child(visuals.playerAvatarRightArm.gameObject, "Hand Mesh", new Vector3(0, -0.5f, 0)).AddComponent<MeshRenderer>();
+        foreach (var side in new[] { "ANIM LEG L", "ANIM LEG R" }) Host.Child(visuals.gameObject, side, Vector3.zero).transform.localRotation = Quaternion.Euler(legs, 0, 0);
         return visuals;
-    }
-
-    static GameObject Child(GameObject parent, string name, Vector3 at)
-    {
-        var made = new GameObject(name);
-        made.transform.SetParent(parent.transform, false);
-        made.transform.localPosition = at;
-        return made;
     }
 }

@@ -33,9 +33,9 @@ public class SoundTests(Host host)
     {
         host.Fresh();
         var body = new GameObject("Voodoo");
-        var anim = Child(body, "Anim").AddComponent<VoodooAnim>();
-        anim.ambientAudio = Child(body, "Ambient").AddComponent<AudioSource>();
-        anim.rageAmbientAudio = Child(body, "Rage").AddComponent<AudioSource>();
+        var anim = Host.Child(body, "Anim").AddComponent<VoodooAnim>();
+        anim.ambientAudio = Host.Child(body, "Ambient").AddComponent<AudioSource>();
+        anim.rageAmbientAudio = Host.Child(body, "Rage").AddComponent<AudioSource>();
         anim.rageAmbientAudio.spatialBlend = 1f;
         var muffle = anim.rageAmbientAudio.gameObject.AddComponent<AudioLowPassLogic>();
         anim.footstepLeftSound = new Sound();
@@ -53,16 +53,16 @@ public class SoundTests(Host host)
     {
         host.Fresh();
         var parent = new GameObject("Gusher Parent");
-        var hum = Child(parent, "Hum").AddComponent<AudioSource>();
+        var hum = Host.Child(parent, "Hum").AddComponent<AudioSource>();
         hum.loop = true;
         hum.maxDistance = 30f;
-        var shot = Child(parent, "Shot").AddComponent<AudioSource>();
+        var shot = Host.Child(parent, "Shot").AddComponent<AudioSource>();
         shot.playOnAwake = false;
         (shot.minDistance, shot.maxDistance) = (2f, 25f);
-        var muffled = Child(parent, "Muffled").AddComponent<AudioSource>();
+        var muffled = Host.Child(parent, "Muffled").AddComponent<AudioSource>();
         muffled.gameObject.AddComponent<AudioLowPassLogic>();
         parent.AddComponent<EnemyParent>();
-        Child(parent, "Gusher").AddComponent<Gusher>();
+        Host.Child(parent, "Gusher").AddComponent<Gusher>();
         Assert.Equal(AudioRolloffMode.Custom, hum.rolloffMode);
         Assert.Equal(30f, hum.maxDistance);
         foreach (var (speaker, held) in new[] { (hum, true), (shot, false) })
@@ -83,21 +83,21 @@ public class SoundTests(Host host)
     {
         host.Fresh();
         var parent = new GameObject("Modded Monster");
-        var brain = Child(parent, "Enemy");
+        var brain = Host.Child(parent, "Enemy");
         brain.AddComponent<Enemy>();
         var sounds = brain.AddComponent<VoodooAnim>();
-        var far = Child(parent, "Far").AddComponent<AudioSource>();
+        var far = Host.Child(parent, "Far").AddComponent<AudioSource>();
         far.loop = true;
         sounds.footstepLeftSound = new Sound { Type = AudioManager.AudioType.FarSound, Volume = 0.9f, Source = far };
         sounds.footstepRightSound = new Sound { SpatialBlend = 0f };
-        var hum = Child(parent, "Hum").AddComponent<AudioSource>();
+        var hum = Host.Child(parent, "Hum").AddComponent<AudioSource>();
         (hum.loop, hum.maxDistance) = (true, 50f);
-        var shot = Child(parent, "Shot").AddComponent<AudioSource>();
+        var shot = Host.Child(parent, "Shot").AddComponent<AudioSource>();
         (shot.rolloffMode, shot.minDistance, shot.maxDistance) = (AudioRolloffMode.Linear, 2f, 25f);
         parent.AddComponent<EnemyParent>().enemyName = "Modded";
         var vanilla = new GameObject("Vanilla Monster");
-        Child(vanilla, "Enemy").AddComponent<Enemy>();
-        var flat = Child(vanilla, "Speaker").AddComponent<AudioSource>();
+        Host.Child(vanilla, "Enemy").AddComponent<Enemy>();
+        var flat = Host.Child(vanilla, "Speaker").AddComponent<AudioSource>();
         vanilla.AddComponent<EnemyParent>().enemyName = "Vanilla";
 
         Assert.Equal(0.6f, sounds.footstepLeftSound.Volume, 3);
@@ -122,12 +122,5 @@ public class SoundTests(Host host)
     {
         Assert.Equal((1f, AudioRolloffMode.Custom, 1f, reach), (speaker.spatialBlend, speaker.rolloffMode, speaker.minDistance, speaker.maxDistance));
         Assert.Equal(0f, speaker.GetCustomCurve(AudioSourceCurveType.CustomRolloff).keys.Last().value);
-    }
-
-    static GameObject Child(GameObject parent, string name)
-    {
-        var made = new GameObject(name);
-        made.transform.SetParent(parent.transform, false);
-        return made;
     }
 }

@@ -111,8 +111,7 @@ namespace BepInEx.Configuration
 
         internal void Read(string text)
         {
-            var type = DefaultValue.GetType();
-            try { BoxedValue = type == typeof(bool) ? bool.Parse(text) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture); }
+            try { BoxedValue = Convert.ChangeType(text, DefaultValue.GetType(), CultureInfo.InvariantCulture); }
             catch (FormatException) { BoxedValue = DefaultValue; }
         }
     }

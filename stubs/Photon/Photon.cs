@@ -16,6 +16,12 @@ namespace ExitGames.Client.Photon
             get => TryGetValue(key, out var v) ? v : null;
             set => base[key] = value;
         }
+
+        internal bool Merge(Hashtable from)
+        {
+            foreach (var p in from) this[p.Key] = p.Value;
+            return true;
+        }
     }
 }
 
@@ -28,11 +34,7 @@ namespace Photon.Realtime
         public Hashtable CustomProperties { get; } = new Hashtable();
         public Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
 
-        public bool SetCustomProperties(Hashtable propertiesToSet)
-        {
-            foreach (var p in propertiesToSet) CustomProperties[p.Key] = p.Value;
-            return true;
-        }
+        public bool SetCustomProperties(Hashtable propertiesToSet) => CustomProperties.Merge(propertiesToSet);
     }
 
     public class Room
@@ -41,11 +43,7 @@ namespace Photon.Realtime
         public Player MasterClient { get; set; }
         public Hashtable CustomProperties { get; } = new Hashtable();
 
-        public bool SetCustomProperties(Hashtable propertiesToSet)
-        {
-            foreach (var p in propertiesToSet) CustomProperties[p.Key] = p.Value;
-            return true;
-        }
+        public bool SetCustomProperties(Hashtable propertiesToSet) => CustomProperties.Merge(propertiesToSet);
     }
 }
 

@@ -32,7 +32,7 @@ namespace UnityEngine
             FindObjectsByType(typeof(T), mode).Cast<T>().ToArray();
 
         public static Object[] FindObjectsByType(Type type, FindObjectsSortMode mode) =>
-            Engine.Roots.Where(r => r.activeSelf).SelectMany(r => r.GetComponentsInChildren<Component>(false))
+            Engine.Roots.SelectMany(r => r.GetComponentsInChildren<Component>(false))
                 .Where(type.IsInstanceOfType).Cast<Object>().ToArray();
 
         static bool Gone(Object o) => o is null || o.destroyed;
