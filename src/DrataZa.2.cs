@@ -409,7 +409,7 @@ namespace DrataZa {
 
             HashSet<string> keep = null;
             if (!string.IsNullOrEmpty(list)) {
-                string[] parts = list.Split('|');
+                string[] parts = list.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
                 // A list from another round is ignored and everything is shown, so a stale room
                 // value never hides the current maps.
                 if (parts[0] == Round() && parts.Length > 1) {

@@ -87,6 +87,19 @@ public class MultiplayerTests(Host host)
         Engine.Frame(0.02f);
         Vote.CreateVotePopup();
         Assert.StartsWith("1:Level 1|", (string)PhotonNetwork.CurrentRoom.CustomProperties["sytevelMaps"]);
+
+        var choices = (BepInEx.Configuration.ConfigEntry<int>)typeof(DrataZa.Plugin)
+            .GetField("MapChoices", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+        choices.Value = 0;
+        try
+        {
+            run.levelsCompleted = 2;
+            Engine.Frame(0.02f);
+            Vote.CreateVotePopup();
+            Assert.Equal("2:Level 1|", PhotonNetwork.CurrentRoom.CustomProperties["sytevelMaps"]);
+            Assert.Equal(6, Shown().Count);
+        }
+        finally { choices.Value = 3; }
     }
 
     [Fact]

@@ -112,7 +112,7 @@ namespace BepInEx.Configuration
         internal void Read(string text)
         {
             try { BoxedValue = Convert.ChangeType(text, DefaultValue.GetType(), CultureInfo.InvariantCulture); }
-            catch (FormatException) { BoxedValue = DefaultValue; }
+            catch (Exception) { BoxedValue = DefaultValue; }
         }
     }
 
