@@ -175,6 +175,8 @@ internal static class LevelTextures
             smaller[old] = bigger;
             if (bigger != null)
             {
+                // Kept under its own key too, so a material already given it is not made smaller again.
+                smaller[bigger.GetInstanceID()] = bigger;
                 if (!totals.TryGetValue(job.Level, out var t)) totals[job.Level] = t = new long[3];
                 t[0]++;
                 t[1] += Bytes(job.Big);
