@@ -156,35 +156,35 @@ internal static class LevelTextures
         var old = job.Big.GetInstanceID();
         // A null result is cached as well, so a picture that cannot be made smaller is not tried
         // again.
-        if (!smaller.TryGetValue(old, out var bigger))
+        if (!smaller.TryGetValue(old, out var small))
         {
-            bigger = Smaller(job.Big);
+            small = Smaller(job.Big);
             if (job.Shrink)
             {
                 var size = Plugin.SmallerPictureScale.Value / 100f;
                 // Redrawn from the halved picture where there is one, for example 4096 halved to
                 // 2048, then 2048 at 50% down to 1024.
-                var redrawn = Redrawn(bigger ?? job.Big, size);
+                var redrawn = Redrawn(small ?? job.Big, size);
                 if (redrawn != null)
                 {
                     // The halved picture is no longer needed once the redrawn one replaces it.
-                    if (bigger != null) Object.Destroy(bigger);
-                    bigger = redrawn;
+                    if (small != null) Object.Destroy(small);
+                    small = redrawn;
                 }
             }
-            smaller[old] = bigger;
-            if (bigger != null)
+            smaller[old] = small;
+            if (small != null)
             {
                 // Kept under its own key too, so a material already given it is not made smaller again.
-                smaller[bigger.GetInstanceID()] = bigger;
+                smaller[small.GetInstanceID()] = small;
                 if (!totals.TryGetValue(job.Level, out var t)) totals[job.Level] = t = new long[3];
                 t[0]++;
                 t[1] += Bytes(job.Big);
-                t[2] += Bytes(bigger);
+                t[2] += Bytes(small);
             }
         }
         // Every material using the original gets the same cached picture.
-        if (bigger != null && bigger != job.Big) job.Material.SetTexture(job.Id, bigger);
+        if (small != null && small != job.Big) job.Material.SetTexture(job.Id, small);
     }
 
     /// <summary>Half the size, copied on the graphics card from the picture's own smaller mip maps.</summary>

@@ -86,9 +86,9 @@ namespace DrataZa
             // This is the direction from the arm's pivot to that centre, in the body's own axes:
             // forward 1.00 with side 0.00 and up 0.00 means the arm reaches straight ahead. With
             // no renderers, all three are 0.
-            Vector3 out_ = body.InverseTransformDirection((centre - arm.position).normalized);
+            Vector3 direction = body.InverseTransformDirection((centre - arm.position).normalized);
             Vector3 angles = arm.localEulerAngles;
-            return "points forward " + out_.z.ToString("0.00") + " side " + out_.x.ToString("0.00") + " up " + out_.y.ToString("0.00") + ", angles (" + angles.x.ToString("0") + "," + angles.y.ToString("0") + "," + angles.z.ToString("0") + ")";
+            return "points forward " + direction.z.ToString("0.00") + " side " + direction.x.ToString("0.00") + " up " + direction.y.ToString("0.00") + ", angles (" + angles.x.ToString("0") + "," + angles.y.ToString("0") + "," + angles.z.ToString("0") + ")";
         }
     }
 }

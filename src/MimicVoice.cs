@@ -380,11 +380,11 @@ namespace DrataZa
                 var solid = (float)active / (ends - begins + 1);
                 // the length weight climbs to 1 over the first second, stays 1 up to 4 s, then
                 // falls as 4/seconds: 7 s gives 0.57.
-                var length2 = seconds <= 1f ? seconds : seconds <= 4f ? 1f : 4f / seconds;
+                var lengthWeight = seconds <= 1f ? seconds : seconds <= 4f ? 1f : 4f / seconds;
                 // Before doubles here as the 0.3 floor of the score. Each clipped sample costs
                 // 50/length, so 2% clipped samples zeroes it: 1 s at 48000 Hz with 480 clipped
                 // halves the score. A 2 s line, fully voiced and unclipped, scores 1.
-                var score = length2 * (Before + 0.7f * solid) * Math.Max(0f, 1f - clipped * 50f / length);
+                var score = lengthWeight * (Before + 0.7f * solid) * Math.Max(0f, 1f - clipped * 50f / length);
                 // more of a murmur than a line
                 if (active == 0 || energy / active < 0.01f) score *= Shortest;
                 if (score < 0.1f) return null;

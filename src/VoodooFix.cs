@@ -58,12 +58,12 @@ internal static class VoodooFix
         {
             // The speakers and walking sounds live on the VoodooAnim component, not on the AI
             // itself.
-            var man = Traverse.Create(__instance).Field("VoodooAnim").GetValue() as Component;
-            if (man == null) return;
+            var anim = Traverse.Create(__instance).Field("VoodooAnim").GetValue() as Component;
+            if (anim == null) return;
             foreach (var lost in steps.Where(p => p.Value == null).Select(p => p.Key).ToList()) steps.Remove(lost);
             var changed = new List<string>();
             foreach (var name in Speakers)
-                if (Traverse.Create(man).Field(name).GetValue() is AudioSource src && src != null)
+                if (Traverse.Create(anim).Field(name).GetValue() is AudioSource src && src != null)
                 {
                     // Taken before Shape so the log shows the old range; a blend of 0 is a 2D
                     // sound heard everywhere.
@@ -71,7 +71,7 @@ internal static class VoodooFix
                     Shape(src);
                 }
             foreach (var name in Walking)
-                if (Traverse.Create(man).Field(name).GetValue() is Sound snd) steps[snd] = man;
+                if (Traverse.Create(anim).Field(name).GetValue() is Sound snd) steps[snd] = anim;
             // Logged only for the first Voodoo of the session.
             if (!toldSpeakers) { toldSpeakers = true; Plugin.Log.LogInfo($"Voodoo sound fix: {string.Join(", ", changed)} before; now {Reach:0} m."); }
         }
