@@ -187,7 +187,7 @@ namespace DrataZa
                 if (!__state || !quick.Remove(__instance.GetInstanceID())) return;
                 ref float left = ref listenLeft((UnityEngine.Object)__instance);
                 // Only shortens: 8 s left becomes 2 s, and 1 s stays 1 s.
-                if (left > 2f) left = 2f;
+                if (left > QuickListen) left = QuickListen;
                 Plugin.Log.LogInfo("Mimic listens " + left.ToString("0") + " s before it shows itself.");
             }
             catch { }

@@ -381,12 +381,12 @@ namespace DrataZa
                 // the length weight climbs to 1 over the first second, stays 1 up to 4 s, then
                 // falls as 4/seconds: 7 s gives 0.57.
                 var lengthWeight = seconds <= 1f ? seconds : seconds <= 4f ? 1f : 4f / seconds;
-                // Before doubles here as the 0.3 floor of the score. Each clipped sample costs
+                // 0.3 is the floor of the score. Each clipped sample costs
                 // 50/length, so 2% clipped samples zeroes it: 1 s at 48000 Hz with 480 clipped
                 // halves the score. A 2 s line, fully voiced and unclipped, scores 1.
-                var score = lengthWeight * (Before + 0.7f * solid) * Math.Max(0f, 1f - clipped * 50f / length);
+                var score = lengthWeight * (0.3f + 0.7f * solid) * Math.Max(0f, 1f - clipped * 50f / length);
                 // more of a murmur than a line
-                if (active == 0 || energy / active < 0.01f) score *= Shortest;
+                if (active == 0 || energy / active < 0.01f) score *= 0.6f;
                 if (score < 0.1f) return null;
 
                 // both ends brought to nothing, so it does not click in and out
