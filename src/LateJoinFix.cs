@@ -18,7 +18,7 @@ internal static class LateJoinFix
     /// <summary>
     /// Read access to RunManager's restarting field; set in Apply before the patch goes on.
     /// </summary>
-    private static HarmonyLib.AccessTools.FieldRef<RunManager, bool> restarting;
+    private static AccessTools.FieldRef<RunManager, bool> restarting;
 
     internal static void Apply(Harmony harmony)
     {
@@ -32,7 +32,7 @@ internal static class LateJoinFix
                 .SelectMany(t => t.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
                 .FirstOrDefault(m => m.Name == "RunManagerChangeLevelPrefix");
             if (cleanUp == null) { Plugin.Log.LogWarning("Late Join Now cleanup not found; no fix applied."); return; }
-            restarting = HarmonyLib.AccessTools.FieldRefAccess<RunManager, bool>("restarting");
+            restarting = AccessTools.FieldRefAccess<RunManager, bool>("restarting");
             harmony.Patch(cleanUp, prefix: new HarmonyMethod(typeof(LateJoinFix), nameof(OnlyOnRealChange)));
             Plugin.Log.LogInfo("Late Join Now level-change fix ready.");
         }

@@ -24,11 +24,11 @@ internal static class LateJoinRecordFix
             if (!Chainloader.PluginInfos.TryGetValue("zichen.latejoinnow", out var info)) return;
             var hooks = info.Instance.GetType().Assembly.GetType("Zichen_LateJoinNow.LateJoinNowHooks");
             // The dictionary is read once here; Clear reads its Count only for the log.
-            record = hooks == null ? null : HarmonyLib.AccessTools.Field(hooks, "_moduleConnApplied")?.GetValue(null) as System.Collections.IDictionary;
-            reset = hooks == null ? null : HarmonyLib.AccessTools.Method(hooks, "ResetModuleConnApplied");
+            record = hooks == null ? null : AccessTools.Field(hooks, "_moduleConnApplied")?.GetValue(null) as System.Collections.IDictionary;
+            reset = hooks == null ? null : AccessTools.Method(hooks, "ResetModuleConnApplied");
             if (record == null || reset == null) { Plugin.Log.LogWarning("Late Join Now room record not found; no fix applied."); return; }
             // As a prefix it clears the record before the level is generated.
-            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(LevelGenerator), "Start"),
+            harmony.Patch(AccessTools.Method(typeof(LevelGenerator), "Start"),
                 prefix: new HarmonyMethod(typeof(LateJoinRecordFix), nameof(Clear)));
             Plugin.Log.LogInfo("Late Join Now room record fix ready: cleared at every level start.");
         }

@@ -44,7 +44,7 @@ internal static class LevelTextures
                 return;
             }
             registered = AccessTools.TypeByName("REPOLib.Modules.Levels")
-                ?.GetProperty("RegisteredLevels", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+                ?.GetProperty("RegisteredLevels", BindingFlags.Public | BindingFlags.Static);
             if (registered == null)
             {
                 Plugin.Log.LogWarning("Level pictures: REPOLib's level list not found; left as they are.");

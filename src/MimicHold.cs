@@ -123,8 +123,7 @@ namespace DrataZa
             // Exactly one 0.7 must be found; none or several means the method differs, and no
             // constant is touched.
             var sureties = list.Where(op => op.opcode == OpCodes.Ldc_R4 && op.operand is float f && Mathf.Approximately(f, 0.7f)).ToList();
-            if (sureties.Count == 1) { sureties[0].operand = 2f; return list;
-            }
+            if (sureties.Count == 1) { sureties[0].operand = 2f; return list; }
             Plugin.Log.LogWarning("Mimic: the chance to copy a dead player was found " + sureties.Count + " times; left as it is.");
             return list;
         }
@@ -185,7 +184,7 @@ namespace DrataZa
                 // Remove makes the shortening happen once per quick Mimic, on the first listen it
                 // starts.
                 if (!__state || !quick.Remove(__instance.GetInstanceID())) return;
-                ref float left = ref listenLeft((UnityEngine.Object)__instance);
+                ref float left = ref listenLeft(__instance);
                 // Only shortens: 8 s left becomes 2 s, and 1 s stays 1 s.
                 if (left > QuickListen) left = QuickListen;
                 Plugin.Log.LogInfo("Mimic listens " + left.ToString("0") + " s before it shows itself.");

@@ -386,8 +386,7 @@ namespace DrataZa {
             // Room properties are set only by the master client. In singleplayer the list lives
             // only in hostList.
             if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient) {
-                Room room = PhotonNetwork.CurrentRoom;
-                room.SetCustomProperties(new Hashtable { { RoomKey, value } });
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { RoomKey, value } });
             }
         }
 

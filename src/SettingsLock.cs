@@ -40,7 +40,7 @@ internal static class SettingsLock
                     var pars = m.GetParameters();
                     // Only methods whose name contains <Initialize>, that return nothing and take
                     // a single Transform are taken as button layouts.
-                    if (!m.Name.Contains("<Initialize>") || m.ReturnType != typeof(void) || pars.Length != 1 || pars[0].ParameterType != typeof(UnityEngine.Transform)) continue;
+                    if (!m.Name.Contains("<Initialize>") || m.ReturnType != typeof(void) || pars.Length != 1 || pars[0].ParameterType != typeof(Transform)) continue;
                     harmony.Patch(m, prefix: new HarmonyMethod(typeof(SettingsLock), nameof(HideButton)));
                     hidden++;
                 }
