@@ -71,7 +71,7 @@ internal static class EnemySounds
             // are dropped at each modded spawn instead of piling up across levels.
             foreach (var lost in far.Where(p => p.Value == null).Select(p => p.Key).ToList()) far.Remove(lost);
             foreach (var lost in reach.Keys.Where(s => s == null).ToList()) reach.Remove(lost);
-            int farCount = 0, faded = 0, lowpass = 0, closed = 0;
+            int farCount = 0, faded = 0, lowpass = 0, placed = 0;
             var turnedDown = new List<string>();
             foreach (var part in __instance.GetComponentsInChildren<MonoBehaviour>(true))
             {
@@ -90,12 +90,12 @@ internal static class EnemySounds
                         farCount++;
                     }
                     // every other sound is made fully 3D
-                    else if (sound.SpatialBlend < 1f) { sound.SpatialBlend = 1f; closed++; }
+                    else if (sound.SpatialBlend < 1f) { sound.SpatialBlend = 1f; placed++; }
             }
             foreach (var source in __instance.GetComponentsInChildren<AudioSource>(true))
             {
                 if (source == null) continue;
-                if (source.spatialBlend < 1f) { source.spatialBlend = 1f; closed++; }
+                if (source.spatialBlend < 1f) { source.spatialBlend = 1f; placed++; }
                 // a speaker that never fades gets the game's fade and a limited reach
                 if (NeverFades(source))
                 {
@@ -124,7 +124,7 @@ internal static class EnemySounds
             if (told.Add(__instance.enemyName))
                 Plugin.Log.LogInfo($"Enemy sound fix: {__instance.enemyName}: {farCount} far sounds fade by {FarReach:0} m"
                                    + (turnedDown.Count > 0 ? $" ({turnedDown.Count} turned down from {string.Join(", ", turnedDown)} to {LoudestFar})" : "")
-                                   + $", {lowpass} speakers muffled behind walls, {faded} given a fade, {closed} made to come from the monster.");
+                                   + $", {lowpass} speakers muffled behind walls, {faded} given a fade, {placed} made to come from the monster.");
         }
         catch (Exception e) { Plugin.Log.LogWarning($"Enemy sound fix: {e.Message}"); }
     }
